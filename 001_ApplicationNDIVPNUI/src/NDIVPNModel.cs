@@ -458,7 +458,7 @@ namespace Application.NDI.VPN.UI
                             Parameters.Append(" -srcgroups ").Append(_quote).Append(SecretoUUID.ToString()).Append(_quote).Append(" -diag ").Append(_quote).Append("info").Append(_quote).Append(" -reflect").Append(" -local");
                             _aggregatorProcess = Launcher.ProcessLauncher("Application.NDI.VPN.x64.exe", Parameters.ToString());
 
-                            Trace.WriteLineIf(DebugLog, MaskSecret(_aggregatorProcess.StartInfo.Arguments), "Aggregator");
+                            Trace.WriteLineIf(DebugLog, MaskSecret(_aggregatorProcess?.StartInfo.Arguments), "Aggregator");
                             if (_aggregatorProcess != null)
                             {
                                 _job.AddProcess(_aggregatorProcess.SafeHandle);
@@ -531,7 +531,7 @@ namespace Application.NDI.VPN.UI
                             Parameters.Append(" ").Append(_quote).Append(_required2Run).Append(_quote).Append(" ");
                             Parameters.Append(" -reflect").Append(" -local");
                             _publisherProcess = Launcher.ProcessLauncher("Application.NDI.VPN.x64.exe", Parameters.ToString());
-                            Trace.WriteLineIf(DebugLog, MaskSecret(_publisherProcess.StartInfo.Arguments), "Publisher");
+                            Trace.WriteLineIf(DebugLog, MaskSecret(_publisherProcess?.StartInfo.Arguments), "Publisher");
                             if (_publisherProcess != null)
                             {
                                 _job.AddProcess(_publisherProcess.SafeHandle);
@@ -554,7 +554,7 @@ namespace Application.NDI.VPN.UI
                 });
             }
 
-            await Task.WhenAll(t0, t1);
+            await Task.WhenAll(t0, t1 ?? Task.CompletedTask);
         }
 
         /// <summary>
@@ -573,7 +573,7 @@ namespace Application.NDI.VPN.UI
                 _proxyModel.SourceConfig.Save();
                 _proxyModel.DestinationConfig.Save();
                 _proxyHXProcess = Launcher.ProcessLauncher("Application.Network.ProxyHX.x64.exe", Parameters.ToString());
-                Trace.WriteLineIf(DebugLog, _proxyHXProcess.StartInfo.Arguments, "ProxyHX");
+                Trace.WriteLineIf(DebugLog, _proxyHXProcess?.StartInfo.Arguments, "ProxyHX");
                 if (_proxyHXProcess != null)
                 {
                     _job.AddProcess(_proxyHXProcess.SafeHandle);
