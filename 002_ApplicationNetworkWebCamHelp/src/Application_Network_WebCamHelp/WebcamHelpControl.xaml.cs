@@ -816,6 +816,10 @@ namespace Application_Network_WebCamHelp {
             BrowserHandle = WebBrowser.Handle;
 
             activeDocument = (HTMLDocumentEvents2_Event) this.WebBrowser.Document;
+            // Dragging the page moves the window.
+            activeDocument.onmousedown += this.onMouseDownHandler = this.mouseDown_event;
+            activeDocument.onmousemove += this.onMouseMoveHandler = this.mouseMove_event;
+            activeDocument.onmouseup += this.onMouseUpHandler = this.mouseUp_event;
 
             var appElements = ((HTMLDocument) this.activeDocument).getElementsByTagName("div").Cast<IHTMLElement>().Where(x => {
                 var appId = x.getAttribute("data-start-app-id");
