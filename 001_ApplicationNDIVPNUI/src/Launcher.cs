@@ -53,7 +53,7 @@ namespace Application.NDI.VPN.UI
                 }
                 catch (Exception e)
                 {
-                    // The program has already ended.
+                    // The program has already ended, or its Process was released.
                     Trace.WriteLine(e.Message, program);
                 }
             });
