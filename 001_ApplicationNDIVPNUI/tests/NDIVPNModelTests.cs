@@ -142,8 +142,8 @@ namespace Application.NDI.VPN.UI.Tests
         public void GroupName_IsWrittenByMode_AndOnlyWhenItChanges()
         {
             _model.GroupName = "Studio";
-            Assert.Equal("Studio", (string?)Config(m => m.SourceConfig)["ndi"]!["groups"]!["recv"]);
-            Assert.Equal(_model.SecretoUUID.ToString(), (string?)Config(m => m.DestinationConfig)["ndi"]!["groups"]!["send"]);
+            Assert.Equal("Studio", Group(m => m.SourceConfig, "recv"));
+            Assert.Equal(_model.SecretoUUID.ToString(), Group(m => m.DestinationConfig, "send"));
 
             File.Delete(new ProxyModel().SourceConfig.ConfigPathParam);
             _model.GroupName = "Studio";
@@ -151,12 +151,12 @@ namespace Application.NDI.VPN.UI.Tests
 
             _model.GroupName = string.Empty;
             Assert.Equal("Public", _model.GroupName);
-            Assert.Equal("Public", (string?)Config(m => m.SourceConfig)["ndi"]!["groups"]!["recv"]);
+            Assert.Equal("Public", Group(m => m.SourceConfig, "recv"));
 
             _model.NVT = NDIVPNModel.NDIVPNType.Local;
             _model.GroupName = "Studio";
-            Assert.Equal("Studio", (string?)Config(m => m.SourceConfig)["ndi"]!["groups"]!["recv"]);
-            Assert.Equal("Public", (string?)Config(m => m.DestinationConfig)["ndi"]!["groups"]!["send"]);
+            Assert.Equal("Studio", Group(m => m.SourceConfig, "recv"));
+            Assert.Equal("Public", Group(m => m.DestinationConfig, "send"));
         }
 
         [Fact]
@@ -218,9 +218,8 @@ namespace Application.NDI.VPN.UI.Tests
             _model.LaunchWMICGetListOfInstalledSoftware();
 
             Assert.True(_model.WMICAPPSStarted);
-            WaitFor(() => !_model.WMICAPPSStarted);
+            WaitFor(() => !_model.WMICAPPSStarted && lines.Any(l => l!.StartsWith("InstalledApps dpkg ") && l.Contains("dpkg_")));
             Assert.StartsWith("InstalledApps Name ", lines.First());
-            Assert.Contains(lines, l => l!.StartsWith("InstalledApps dpkg ") && l.Contains("dpkg_"));
         }
 
         [Fact]
@@ -264,6 +263,11 @@ namespace Application.NDI.VPN.UI.Tests
         private static JObject Config(Func<ProxyModel, ProxyConfig> file)
         {
             return JObject.Parse(File.ReadAllText(file(new ProxyModel()).ConfigPathParam));
+        }
+
+        private static string? Group(Func<ProxyModel, ProxyConfig> file, string key)
+        {
+            return (string?)Config(file)["ndi"]!["groups"]![key];
         }
 
         private static string? Codec()
