@@ -772,6 +772,8 @@ namespace Application.NDI.VPN.UI
             {
                 Trace.WriteLineIf(DebugLog, "NdiPublic Exited");
                 _appProxyHXGfxHWTestStarted = false;
+                // Waiting lets the last output lines arrive before the process is released.
+                _proxyHXGfxHWTestProcess?.WaitForExit();
                 _proxyHXGfxHWTestProcess?.Dispose();
                 _proxyHXGfxHWTestProcess = null;
             }
@@ -819,6 +821,8 @@ namespace Application.NDI.VPN.UI
             {
                 Trace.WriteLineIf(DebugLog, "NdiPublic Exited");
                 _appNDIPublicStarted = false;
+                // Waiting lets the last output lines arrive before the process is released.
+                _appNDIPublicProcess?.WaitForExit();
                 _appNDIPublicProcess?.Dispose();
                 _appNDIPublicProcess = null;
             }

@@ -71,7 +71,7 @@ namespace Application.NDI.VPN.UI.Tests
             Assert.DoesNotContain("cret", trace.ToString());
 
             _model.StopAggregator();
-            WaitFor(() => hubEvents == 2 && !_model.ProxyStarted);
+            WaitFor(() => hubEvents >= 2 && !_model.ProxyStarted);
             Assert.False(_model.AggregatorStarted);
         }
 
@@ -90,7 +90,7 @@ namespace Application.NDI.VPN.UI.Tests
             Assert.Equal(new[] { "mode publisher", "address 127.0.0.1:6000", "id PC1", "srcgroups " + _model.SecretoUUID }, _bridge.Take(4));
 
             _model.StopPublisher();
-            WaitFor(() => senderEvents == 2 && !_model.ProxyStarted);
+            WaitFor(() => senderEvents >= 2 && !_model.ProxyStarted);
             Assert.False(_model.PublisherStarted);
         }
 
