@@ -893,7 +893,8 @@ namespace Application.NDI.VPN.UI
                         // Each kill gets its own token source. The last one added is read inside
                         // the lock, before another kill can append another.
                         cancelProcessToken.Add(new CancellationTokenSource());
-                        Task.Run(() => { TryToKillProcess(process, KillMsg, PillowKill, cancelProcessToken.Last().Token); });
+                        var token = cancelProcessToken.Last().Token;
+                        Task.Run(() => { TryToKillProcess(process, KillMsg, PillowKill, token); });
                     }
                     catch (Exception eKP)
                     {
@@ -1115,12 +1116,20 @@ namespace Application.NDI.VPN.UI
         private void _wmicGpuProcess_Exited(object sender, EventArgs e)
         {
             _wmicGpuStarted = false;
+            // The last output lines arrive before the process is released, and the cleared slot
+            // lets the next query start.
+            _wmicGPUProcess?.WaitForExit();
+            _wmicGPUProcess?.Dispose();
+            _wmicGPUProcess = null;
             OnWMICProcessStartedEventChanged(WMIType.GpuAdapters);
         }
 
         private void _wmicAppsProcess_Exited(object? sender, EventArgs e)
         {
             _wmicAppsStarted = false;
+            _wmicAppsProcess?.WaitForExit();
+            _wmicAppsProcess?.Dispose();
+            _wmicAppsProcess = null;
             OnWMICProcessStartedEventChanged(WMIType.InstalledApps);
         }
 
@@ -1155,6 +1164,9 @@ namespace Application.NDI.VPN.UI
             _publisherStarted = false;
             if (!IsClosing)
             {
+                // Waiting lets the last output lines arrive before the process is released.
+                _publisherProcess?.WaitForExit();
+                _publisherProcess?.Dispose();
                 _publisherProcess = null;
                 OnPublisherProcessStartedEventChanged();
                 if (_proxyStarted)
@@ -1174,6 +1186,8 @@ namespace Application.NDI.VPN.UI
             _aggregatorStarted = false;
             if (!IsClosing)
             {
+                _aggregatorProcess?.WaitForExit();
+                _aggregatorProcess?.Dispose();
                 _aggregatorProcess = null;
                 OnAggregatorProcessStartedEventChanged();
                 if (_proxyStarted)

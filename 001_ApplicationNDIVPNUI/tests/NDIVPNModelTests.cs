@@ -129,6 +129,8 @@ namespace Application.NDI.VPN.UI.Tests
             try
             {
                 await _model.LaunchVpnApp();
+                _model.NVT = NDIVPNModel.NDIVPNType.Publisher;
+                await _model.LaunchVpnApp();
             }
             finally
             {
@@ -136,6 +138,7 @@ namespace Application.NDI.VPN.UI.Tests
             }
 
             Assert.False(_model.AggregatorStarted);
+            Assert.False(_model.PublisherStarted);
         }
 
         [Fact]
