@@ -124,8 +124,12 @@ namespace Application_Network_WebCamHelp
                 if (key != null)
                 {
                     string[] nameArr = key.GetSubKeyNames();
-                    foreach (RegistryKey subKey in nameArr.Select(keyName => key.OpenSubKey(keyName)))
+                    // An entry that vanished or may not be read is skipped, and each opened one is
+                    // released.
+                    foreach (RegistryKey subKey in nameArr.Select(keyName => { try { return key.OpenSubKey(keyName); } catch (System.Security.SecurityException) { return null; } }))
+                    using (subKey)
                     {
+                        if (subKey == null) continue;
                         // This is a substring match, so "Adobe Premiere Pro" also matches entries
                         // with a version suffix.
                         if ((subKey.GetValue("DisplayName") is string displayName) && displayName.Contains(appName))
@@ -325,7 +329,10 @@ namespace Application_Network_WebCamHelp
                 {
                     // The browser window stays disabled for up to 5 seconds while the new process
                     // reaches idle.
-                    Process.Start(f).WaitForInputIdle(5000);
+                    using (Process process = Process.Start(f))
+                    {
+                        process.WaitForInputIdle(5000);
+                    }
                 }
                 catch
                 {

@@ -78,17 +78,23 @@ namespace Application_Network_WebCamHelp {
             // dpiScalar converts physical pixels to WPF units of 1/96 inch. A device value of 144
             // gives 1.5.
             this.dpiScalar = WIN_API.GetDeviceCaps(desktop, 88) / 96f;
+            graphics.ReleaseHdc(desktop);
+            graphics.Dispose();
 
             string html = "";
 
-            // This one try also covers the registry work and the size restore. A missing HTML file
-            // or a denied write under HKLM skips everything after that point, including Save.
+            // A missing HTML file skips the registry work. A user who may not write under HKLM
+            // gets the key for reading, and a denied write ends only the registry work; Save and
+            // the size restore have their own try.
             try {
                 html = System.IO.File.ReadAllText((!string.IsNullOrEmpty(currentWorkingDirectory) ? currentWorkingDirectory + @"\" : "") + "NDI Launcher" + @"\src\index_win.html");
 
 
                 if (string.IsNullOrEmpty(m_App.startWebcamCmdArg)) {
-                    using (RegistryKey subKey = Registry.LocalMachine.OpenSubKey(SHOW_CHOICE_SCREEN, RegistryKeyPermissionCheck.ReadWriteSubTree)) {
+                    RegistryKey subKey;
+                    try { subKey = Registry.LocalMachine.OpenSubKey(SHOW_CHOICE_SCREEN, RegistryKeyPermissionCheck.ReadWriteSubTree); }
+                    catch (System.Security.SecurityException) { subKey = Registry.LocalMachine.OpenSubKey(SHOW_CHOICE_SCREEN, RegistryKeyPermissionCheck.ReadSubTree); }
+                    using (subKey) {
 
                         // The UTC timestamp goes down to the millisecond, 17 digits. It is
                         // compared only as a string against the copy kept in user settings.
@@ -127,7 +133,9 @@ namespace Application_Network_WebCamHelp {
                     }
 
                 }
+            } catch { }
 
+            try {
                 Properties.Settings.Default.Save();
 
                 // The size is restored only when both saved dimensions are positive.
@@ -219,8 +227,8 @@ namespace Application_Network_WebCamHelp {
                             WIN_API.GetMonitorInfo(monitor, ref lpmi);
 
                             // Desired dimensions of popup window in percents of screen resolution
-                            double screenWidth = (double)lpmi.Monitor.Right / this.dpiScalar;
-                            double screenHeight = (double)lpmi.Monitor.Bottom / this.dpiScalar;
+                            double screenWidth = (double)(lpmi.Monitor.Right - lpmi.Monitor.Left) / this.dpiScalar;
+                            double screenHeight = (double)(lpmi.Monitor.Bottom - lpmi.Monitor.Top) / this.dpiScalar;
                             double desiredHeight = screenHeight * 0.7;
                             double desiredWidth = screenWidth * 0.7;
                             double desiredRatio = 16d / 9d;
@@ -234,9 +242,10 @@ namespace Application_Network_WebCamHelp {
                                 this.mainWindow.Width = desiredWidth;
                             }
 
-                            // The window is centred within these dimensions.
-                            this.mainWindow.Top = (screenHeight / 2) - (this.mainWindow.Height / 2);
-                            this.mainWindow.Left = (screenWidth / 2) - (this.mainWindow.Width / 2);
+                            // The window is centred on the monitor, which may lie right of or below
+                            // the primary one.
+                            this.mainWindow.Top = (lpmi.Monitor.Top / this.dpiScalar) + (screenHeight / 2) - (this.mainWindow.Height / 2);
+                            this.mainWindow.Left = (lpmi.Monitor.Left / this.dpiScalar) + (screenWidth / 2) - (this.mainWindow.Width / 2);
                         }
                     }
                 }
@@ -261,13 +270,20 @@ namespace Application_Network_WebCamHelp {
             try {
                 // Save application settings
                 Properties.Settings.Default.ScreenCaptureToggle = (bool) this.WebBrowser.InvokeScript("getScreenCaptureToggle");
+            } catch { }
+
+            // A page that is not loaded, or lacks a function, does not stop the rest from being
+            // saved.
+            try {
                 Properties.Settings.Default.MainWindowHeight = this.mainWindow.Height;
                 Properties.Settings.Default.MainWindowWidth = this.mainWindow.Width;
                 // An empty location keeps the previously saved one.
                 if (!string.IsNullOrEmpty(this.WebBrowser.InvokeScript("getCurrentLocation") as string)) {
                     Properties.Settings.Default.RestoreLocationName = this.WebBrowser.InvokeScript("getCurrentLocation") as string;
                 }
+            } catch { }
 
+            try {
                 Properties.Settings.Default.Save();
             } catch { }
 
