@@ -95,10 +95,7 @@ namespace PrisaDex.WebRTCShare
 
                     if (!string.IsNullOrEmpty(nameQueryParam))
                     {
-                        // ParseQueryString has already decoded the value, so this decodes it a
-                        // second time: %2520 ends up as a space.
-                        nameQueryParam = HttpUtility.UrlDecode(nameQueryParam);
-
+                        // ParseQueryString has already decoded the value: %2520 gives %20.
                         m_NDIChannelName = nameQueryParam;
                     }
                 }

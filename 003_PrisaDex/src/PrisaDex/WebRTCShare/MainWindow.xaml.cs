@@ -120,6 +120,10 @@ namespace PrisaDex.WebRTCShare
 
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            // A tick that was already queued when the countdown was stopped does nothing.
+            if (!m_Timer.Enabled)
+                return;
+
             m_SecElapsed++;
             if (m_SecElapsed >= 10)
             {
@@ -194,7 +198,10 @@ namespace PrisaDex.WebRTCShare
                     }
                     catch
                     {
-                        // Do nothing
+                        // The clipboard is held by another program, so the link was not copied.
+                        button.ToolTip = LocalizedString.GetStringResource("CantCopyToClipboard");
+                        e.Handled = true;
+                        return;
                     }
                 }
                 else
