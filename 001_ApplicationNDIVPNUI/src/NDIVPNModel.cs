@@ -772,10 +772,7 @@ namespace Application.NDI.VPN.UI
             {
                 Trace.WriteLineIf(DebugLog, "NdiPublic Exited");
                 _appProxyHXGfxHWTestStarted = false;
-                // Waiting lets the last output lines arrive before the process is released.
-                _proxyHXGfxHWTestProcess?.WaitForExit();
-                _proxyHXGfxHWTestProcess?.Dispose();
-                _proxyHXGfxHWTestProcess = null;
+                ReleaseProcess(ref _proxyHXGfxHWTestProcess);
             }
         }
 
@@ -821,10 +818,7 @@ namespace Application.NDI.VPN.UI
             {
                 Trace.WriteLineIf(DebugLog, "NdiPublic Exited");
                 _appNDIPublicStarted = false;
-                // Waiting lets the last output lines arrive before the process is released.
-                _appNDIPublicProcess?.WaitForExit();
-                _appNDIPublicProcess?.Dispose();
-                _appNDIPublicProcess = null;
+                ReleaseProcess(ref _appNDIPublicProcess);
             }
         }
 
@@ -858,6 +852,17 @@ namespace Application.NDI.VPN.UI
         {
             StopProcess(ref _proxyHXProcess, ref _proxyStarted, OnProxyHXProcessStartedEventChanged, _killProxyHX);
             StopProcess(ref _aggregatorProcess, ref _aggregatorStarted, OnAggregatorProcessStartedEventChanged, _killProxyHX);
+        }
+
+        /// <summary>
+        /// Called when a process has exited: waiting lets its last output lines arrive before it
+        /// is released and its slot cleared.
+        /// </summary>
+        private static void ReleaseProcess(ref Process? process)
+        {
+            process?.WaitForExit();
+            process?.Dispose();
+            process = null;
         }
 
         /// <summary>
@@ -1116,20 +1121,15 @@ namespace Application.NDI.VPN.UI
         private void _wmicGpuProcess_Exited(object sender, EventArgs e)
         {
             _wmicGpuStarted = false;
-            // The last output lines arrive before the process is released, and the cleared slot
-            // lets the next query start.
-            _wmicGPUProcess?.WaitForExit();
-            _wmicGPUProcess?.Dispose();
-            _wmicGPUProcess = null;
+            // The cleared slot lets the next query start.
+            ReleaseProcess(ref _wmicGPUProcess);
             OnWMICProcessStartedEventChanged(WMIType.GpuAdapters);
         }
 
         private void _wmicAppsProcess_Exited(object? sender, EventArgs e)
         {
             _wmicAppsStarted = false;
-            _wmicAppsProcess?.WaitForExit();
-            _wmicAppsProcess?.Dispose();
-            _wmicAppsProcess = null;
+            ReleaseProcess(ref _wmicAppsProcess);
             OnWMICProcessStartedEventChanged(WMIType.InstalledApps);
         }
 
@@ -1164,10 +1164,7 @@ namespace Application.NDI.VPN.UI
             _publisherStarted = false;
             if (!IsClosing)
             {
-                // Waiting lets the last output lines arrive before the process is released.
-                _publisherProcess?.WaitForExit();
-                _publisherProcess?.Dispose();
-                _publisherProcess = null;
+                ReleaseProcess(ref _publisherProcess);
                 OnPublisherProcessStartedEventChanged();
                 if (_proxyStarted)
                 {
@@ -1186,9 +1183,7 @@ namespace Application.NDI.VPN.UI
             _aggregatorStarted = false;
             if (!IsClosing)
             {
-                _aggregatorProcess?.WaitForExit();
-                _aggregatorProcess?.Dispose();
-                _aggregatorProcess = null;
+                ReleaseProcess(ref _aggregatorProcess);
                 OnAggregatorProcessStartedEventChanged();
                 if (_proxyStarted)
                 {
