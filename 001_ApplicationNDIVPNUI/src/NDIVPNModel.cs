@@ -592,9 +592,9 @@ namespace Application.NDI.VPN.UI
                     ProxyStarted = false;
                 }
             }
-            // ProxyStarted ends up true even when a proxy was already running or the launch
+            // ProxyStarted stays true when a proxy was already running, and false when the launch
             // returned null.
-            ProxyStarted = true;
+            ProxyStarted = _proxyHXProcess != null;
         }
 
         public void LaunchWMICGetGPUAdapters()

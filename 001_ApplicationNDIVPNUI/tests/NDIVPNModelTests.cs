@@ -137,6 +137,7 @@ namespace Application.NDI.VPN.UI.Tests
                 Environment.SetEnvironmentVariable("PATH", path);
             }
 
+            Assert.False(_model.ProxyStarted);
             Assert.False(_model.AggregatorStarted);
             Assert.False(_model.PublisherStarted);
         }
