@@ -651,9 +651,9 @@ namespace Application.NDI.VPN.UI
                     Started = false;
                 }
             }
-            // Started is left true after the call whatever the launch outcome was. The exited
-            // handlers clear it.
-            Started = true;
+            // Started stays true while a query runs, and is false when the launch returned null.
+            // The exited handlers clear it.
+            Started = process != null;
         }
 
         /// <summary>

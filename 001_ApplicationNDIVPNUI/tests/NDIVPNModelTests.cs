@@ -131,6 +131,7 @@ namespace Application.NDI.VPN.UI.Tests
                 await _model.LaunchVpnApp();
                 _model.NVT = NDIVPNModel.NDIVPNType.Publisher;
                 await _model.LaunchVpnApp();
+                _model.LaunchWMICGetGPUAdapters();
             }
             finally
             {
@@ -140,6 +141,7 @@ namespace Application.NDI.VPN.UI.Tests
             Assert.False(_model.ProxyStarted);
             Assert.False(_model.AggregatorStarted);
             Assert.False(_model.PublisherStarted);
+            Assert.False(_model.WMICGPUStarted);
         }
 
         [Fact]
