@@ -860,7 +860,14 @@ namespace Application.NDI.VPN.UI
         /// </summary>
         private static void ReleaseProcess(ref Process? process)
         {
-            process?.WaitForExit();
+            try
+            {
+                process?.WaitForExit();
+            }
+            catch (InvalidOperationException)
+            {
+                // A stop that found the process already ended has disposed it.
+            }
             process?.Dispose();
             process = null;
         }
