@@ -27,17 +27,17 @@ namespace Application.NDI.VPN.UI
         public static double HII = 100.0;
         public static double ULT = 150.0;
 
-        private NDIVPNType _nVT;
-        private IPAddress _iPAddr;
-        private string _gRoupName;
-        private StringBuilder _paraMeters;
+        private NDIVPNType _nvt;
+        private IPAddress _ipAddr;
+        private string _groupName;
+        private StringBuilder _parameters;
         private Process? _aggregatorProcess;
         private Process? _publisherProcess;
         private Process? _proxyHXProcess;
         private Process? _proxyHXGfxHWTestProcess;
         private Process? _wmicGPUProcess;
         private Process? _wmicAppsProcess;
-        private Process? _wmicAppsWebHelpProcess;
+        private Process? _webHelpProcess;
         private Process? _appNDIPublicProcess;
         private ProxyModel _proxyModel;
         private const string _quote = "\"";
@@ -79,8 +79,8 @@ namespace Application.NDI.VPN.UI
 
         public NDIVPNType NVT
         {
-            get => _nVT;
-            set { _nVT = value; }
+            get => _nvt;
+            set { _nvt = value; }
         }
 
         /// <summary>
@@ -89,10 +89,10 @@ namespace Application.NDI.VPN.UI
         /// </summary>
         public string GroupName
         {
-            get => _gRoupName;
+            get => _groupName;
             set
             {
-                _gRoupName = string.IsNullOrEmpty(value) ? "Public" : value;
+                _groupName = string.IsNullOrEmpty(value) ? "Public" : value;
                 if (_proxyModel != null)
                 {
                     var c = false;
@@ -101,9 +101,9 @@ namespace Application.NDI.VPN.UI
                     // bridge picks it up.
                     if (NVT == NDIVPNType.Local)
                     {
-                        if (_proxyModel.SourceConfig.Root.ndi.groups.recv != _gRoupName)
+                        if (_proxyModel.SourceConfig.Root.ndi.groups.recv != _groupName)
                         {
-                            _proxyModel.SourceConfig.Root.ndi.groups.recv = _gRoupName;
+                            _proxyModel.SourceConfig.Root.ndi.groups.recv = _groupName;
                             c = true;
                         }
                         if (_proxyModel.DestinationConfig.Root.ndi.groups.send != "Public")
@@ -120,9 +120,9 @@ namespace Application.NDI.VPN.UI
                             c = true;
                         }
 
-                        if (_proxyModel.SourceConfig.Root.ndi.groups.recv != _gRoupName)
+                        if (_proxyModel.SourceConfig.Root.ndi.groups.recv != _groupName)
                         {
-                            _proxyModel.SourceConfig.Root.ndi.groups.recv = _gRoupName;
+                            _proxyModel.SourceConfig.Root.ndi.groups.recv = _groupName;
                             c = true;
                         }
                     }
@@ -136,19 +136,19 @@ namespace Application.NDI.VPN.UI
         }
         public IPAddress IpAddr
         {
-            get => _iPAddr;
-            set { _iPAddr = value; }
+            get => _ipAddr;
+            set { _ipAddr = value; }
         }
 
-        int _pOrt = 5990;
+        int _port = 5990;
         public int Port
         {
-            get => _pOrt;
+            get => _port;
             set
             {
-                if (_pOrt != value)
+                if (_port != value)
                 {
-                    _pOrt = value;
+                    _port = value;
                 }
             }
         }
@@ -162,8 +162,8 @@ namespace Application.NDI.VPN.UI
 
         public StringBuilder Parameters
         {
-            get => _paraMeters;
-            set { _paraMeters = value; }
+            get => _parameters;
+            set { _parameters = value; }
         }
 
         /// <summary>
@@ -327,8 +327,8 @@ namespace Application.NDI.VPN.UI
             _job = new Components.UI.Controls.Utilities.ChildProcessManager();
 
             _proxyModel = new ProxyModel();
-            _paraMeters = new StringBuilder(555);
-            _gRoupName = "Public";
+            _parameters = new StringBuilder(555);
+            _groupName = "Public";
             ProxyHXLowBitRate = LOW;
             ProxyHXMedBitRate = MED;
             ProxyHXHiBitRate = HII;
@@ -670,13 +670,13 @@ namespace Application.NDI.VPN.UI
             var appPath = System.IO.Path.Combine(Path, "NDI Launcher.exe");
             if (File.Exists(appPath))
             {
-                if (_wmicAppsWebHelpProcess == null)
+                if (_webHelpProcess == null)
                 {
-                    _wmicAppsWebHelpProcess = Launcher.ProcessLauncher(appPath, "/NDIVPNLearnButton");
-                    if (_wmicAppsWebHelpProcess != null)
+                    _webHelpProcess = Launcher.ProcessLauncher(appPath, "/NDIVPNLearnButton");
+                    if (_webHelpProcess != null)
                     {
                         _helpStarted = true;
-                        _wmicAppsWebHelpProcess.Exited += helpExited;
+                        _webHelpProcess.Exited += helpExited;
                     }
                 }
             }
@@ -690,8 +690,8 @@ namespace Application.NDI.VPN.UI
             if (_helpStarted)
             {
                 _helpStarted = false;
-                _wmicAppsWebHelpProcess?.Dispose();
-                _wmicAppsWebHelpProcess = null;
+                _webHelpProcess?.Dispose();
+                _webHelpProcess = null;
             }
         }
 
@@ -750,8 +750,8 @@ namespace Application.NDI.VPN.UI
                     _appProxyHXGfxHWTestStarted = true;
                     _proxyHXGfxHWTestProcess.OutputDataReceived -= OnAppProxyHXGfxHWTestDataReceived;
                     _proxyHXGfxHWTestProcess.OutputDataReceived += OnAppProxyHXGfxHWTestDataReceived;
-                    _proxyHXGfxHWTestProcess.ErrorDataReceived -= OnAppNProxyHXGfxHWTestErrorReceived;
-                    _proxyHXGfxHWTestProcess.ErrorDataReceived += OnAppNProxyHXGfxHWTestErrorReceived;
+                    _proxyHXGfxHWTestProcess.ErrorDataReceived -= OnAppProxyHXGfxHWTestErrorReceived;
+                    _proxyHXGfxHWTestProcess.ErrorDataReceived += OnAppProxyHXGfxHWTestErrorReceived;
                     _proxyHXGfxHWTestProcess.Exited += appProxyHXGfxHWTestExited;
                 }
             }
@@ -761,7 +761,7 @@ namespace Application.NDI.VPN.UI
         {
             AppProxyHXGfxHWTestDataEventChanged?.Invoke(this, new NDIDataEventArgs(e.Data));
         }
-        private void OnAppNProxyHXGfxHWTestErrorReceived(object sender, DataReceivedEventArgs e)
+        private void OnAppProxyHXGfxHWTestErrorReceived(object sender, DataReceivedEventArgs e)
         {
             AppProxyHXGfxHWTestErrorEventChanged?.Invoke(this, new NDIErrorEventArgs(e.Data));
         }
