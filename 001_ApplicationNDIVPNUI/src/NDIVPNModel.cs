@@ -95,7 +95,7 @@ namespace Application.NDI.VPN.UI
                 _groupName = string.IsNullOrEmpty(value) ? "Public" : value;
                 if (_proxyModel != null)
                 {
-                    var c = false;
+                    var changed = false;
                     // In Local mode the proxy receives from the chosen group and sends to
                     // "Public". Otherwise it sends to this instance's SecretoUUID group, where the
                     // bridge picks it up.
@@ -104,12 +104,12 @@ namespace Application.NDI.VPN.UI
                         if (_proxyModel.SourceConfig.Root.ndi.groups.recv != _groupName)
                         {
                             _proxyModel.SourceConfig.Root.ndi.groups.recv = _groupName;
-                            c = true;
+                            changed = true;
                         }
                         if (_proxyModel.DestinationConfig.Root.ndi.groups.send != "Public")
                         {
                             _proxyModel.DestinationConfig.Root.ndi.groups.send = "Public";
-                            c = true;
+                            changed = true;
                         }
                     }
                     else
@@ -117,16 +117,16 @@ namespace Application.NDI.VPN.UI
                         if (_proxyModel.DestinationConfig.Root.ndi.groups.send != SecretoUUID.ToString())
                         {
                             _proxyModel.DestinationConfig.Root.ndi.groups.send = SecretoUUID.ToString();
-                            c = true;
+                            changed = true;
                         }
 
                         if (_proxyModel.SourceConfig.Root.ndi.groups.recv != _groupName)
                         {
                             _proxyModel.SourceConfig.Root.ndi.groups.recv = _groupName;
-                            c = true;
+                            changed = true;
                         }
                     }
-                    if (c)
+                    if (changed)
                     {
                         _proxyModel.SourceConfig.Save();
                         _proxyModel.DestinationConfig.Save();
@@ -174,8 +174,8 @@ namespace Application.NDI.VPN.UI
         {
             get
             {
-                var c = _proxyModel.DestinationConfig.Root.proxyhx.codec.Replace("_aac", string.Empty);
-                return (ProxyHXEncoder)Enum.Parse(typeof(ProxyHXEncoder), c, true);
+                var codec = _proxyModel.DestinationConfig.Root.proxyhx.codec.Replace("_aac", string.Empty);
+                return (ProxyHXEncoder)Enum.Parse(typeof(ProxyHXEncoder), codec, true);
             }
             set
             {
@@ -468,7 +468,7 @@ namespace Application.NDI.VPN.UI
                                 _aggregatorProcess.ErrorDataReceived += OnErrorDataReceived;
                                 // Exit handlers are attached after the start event, so a process
                                 // that ends very early may not be reported.
-                                _aggregatorProcess.Exited += _aggregatorProcess_Exited; ;
+                                _aggregatorProcess.Exited += _aggregatorProcess_Exited;
                             }
                             else
                             {
@@ -617,14 +617,14 @@ namespace Application.NDI.VPN.UI
             DataReceivedEventHandler? odr = null;
             DataReceivedEventHandler? edr = null;
             EventHandler? exited = null;
-            var t = string.Empty;
+            var app = string.Empty;
             if (WmiType == WMIType.GpuAdapters)
             {
                 Parameters.Append(_getGPUAdapters);
                 odr = OnWMICGpuOutputDataReceived;
                 edr = OnWMICGpuErrorDataReceived;
                 exited = _wmicGpuProcess_Exited;
-                t = "wmic.exe";
+                app = "wmic.exe";
             }
             else
             {
@@ -632,12 +632,12 @@ namespace Application.NDI.VPN.UI
                 odr = OnWMICAppsOutputDataReceived;
                 edr = OnWMICAppsErrorDataReceived;
                 exited = _wmicAppsProcess_Exited;
-                t = "powershell.exe";
+                app = "powershell.exe";
             }
 
             if (process == null)
             {
-                process = Launcher.ProcessLauncher(t, Parameters.ToString());
+                process = Launcher.ProcessLauncher(app, Parameters.ToString());
                 if (process != null)
                 {
                     Started = true;
@@ -701,8 +701,8 @@ namespace Application.NDI.VPN.UI
         /// </summary>
         internal void LauncApplicationNDIPublic()
         {
-            var _params = new StringBuilder();
-            _params.Append("-local_address 0.0.0.0 -local_port ");
+            var args = new StringBuilder();
+            args.Append("-local_address 0.0.0.0 -local_port ");
             if (NVT == NDIVPNType.Aggregator)
             {
                 if (HostPortTesting == null)
@@ -722,10 +722,10 @@ namespace Application.NDI.VPN.UI
                 // Port goes into the queue and into -local_port, so readers of HostPortTesting see
                 // the port under test.
                 HostPortTesting.Enqueue(Port);
-                _params.Append(Port);
-                _params.Append(" -remote_address ").Append(_ndiPublicServer1).Append(",").Append(_ndiPublicServer3);
-                _params.Append(" -remote_port ").Append(_ndiPublicPort).Append(" -retries 1");
-                LauncApplicationNDIPublic(_params.ToString());
+                args.Append(Port);
+                args.Append(" -remote_address ").Append(_ndiPublicServer1).Append(",").Append(_ndiPublicServer3);
+                args.Append(" -remote_port ").Append(_ndiPublicPort).Append(" -retries 1");
+                LauncApplicationNDIPublic(args.ToString());
             }
         }
 
@@ -960,22 +960,21 @@ namespace Application.NDI.VPN.UI
         {
             if (ProxyStarted && _proxyHXProcess != null && _proxyHXProcess.Responding)
             {
-                var _strBitrate = new StringBuilder();
+                var bitrateCommand = new StringBuilder();
                 _proxyModel.SourceConfig.Save();
                 _proxyModel.DestinationConfig.Save();
                 // X is the stored value, which is the UI value divided by 100. For example, 50 is
                 // sent as 0.5.
-                _strBitrate.Append("bitrate ").Append(ProxyHXBitRate);
-                _proxyHXProcess.StandardInput.WriteLine(_strBitrate.ToString());
+                bitrateCommand.Append("bitrate ").Append(ProxyHXBitRate);
+                _proxyHXProcess.StandardInput.WriteLine(bitrateCommand.ToString());
                 _proxyHXProcess.StandardInput.Flush();
-                Trace.WriteLineIf(DebugLog, _strBitrate.ToString(), "ProxyHX");
+                Trace.WriteLineIf(DebugLog, bitrateCommand.ToString(), "ProxyHX");
             }
         }
 
         private void OnOutputDataReceived(object sender, DataReceivedEventArgs e)
         {
-            var _data = e.Data;
-            OnNDIDataEventChanged(_data);
+            OnNDIDataEventChanged(e.Data);
         }
 
         /// <summary>
@@ -984,10 +983,9 @@ namespace Application.NDI.VPN.UI
         /// </summary>
         private void OnErrorDataReceived(object sender, DataReceivedEventArgs e)
         {
-            var _error = e.Data;
-            if (!string.IsNullOrEmpty(_error))
+            if (!string.IsNullOrEmpty(e.Data))
             {
-                OnNDIDataEventChanged(_error);
+                OnNDIDataEventChanged(e.Data);
             }
         }
 
@@ -996,42 +994,36 @@ namespace Application.NDI.VPN.UI
         /// </summary>
         private void OnProxyOutputDataReceived(object sender, DataReceivedEventArgs e)
         {
-            var _data = e.Data;
-            OnNDIProxyDataEventChanged(_data);
+            OnNDIProxyDataEventChanged(e.Data);
         }
 
         private void OnProxyErrorDataReceived(object sender, DataReceivedEventArgs e)
         {
-            var _error = e.Data;
-            OnNDIProxyErrorEventChanged(_error);
+            OnNDIProxyErrorEventChanged(e.Data);
         }
 
         private void OnWMICGpuOutputDataReceived(object sender, DataReceivedEventArgs e)
         {
-            var _data = e.Data;
-            if (!string.IsNullOrEmpty(_data))
+            if (!string.IsNullOrEmpty(e.Data))
             {
-                OnWMICDataEventChanged(WMIType.GpuAdapters, _data);
+                OnWMICDataEventChanged(WMIType.GpuAdapters, e.Data);
             }
         }
 
         private void OnWMICGpuErrorDataReceived(object sender, DataReceivedEventArgs e)
         {
-            var _error = e.Data;
-            OnWMICErrorEventChanged(WMIType.GpuAdapters, _error);
+            OnWMICErrorEventChanged(WMIType.GpuAdapters, e.Data);
         }
 
 
         private void OnWMICAppsOutputDataReceived(object sender, DataReceivedEventArgs e)
         {
-            var _data = e.Data;
-            OnWMICDataEventChanged(WMIType.InstalledApps, _data);
+            OnWMICDataEventChanged(WMIType.InstalledApps, e.Data);
         }
 
         private void OnWMICAppsErrorDataReceived(object sender, DataReceivedEventArgs e)
         {
-            var _error = e.Data;
-            OnWMICErrorEventChanged(WMIType.InstalledApps, _error);
+            OnWMICErrorEventChanged(WMIType.InstalledApps, e.Data);
         }
 
         public void OnNDIDataEventChanged(string? data_changed)
