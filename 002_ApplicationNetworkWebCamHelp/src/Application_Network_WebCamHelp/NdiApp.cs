@@ -209,10 +209,10 @@ namespace Application_Network_WebCamHelp
                 while (pathStack.Count > 0)
                 {
                     KeyValuePair<string, string[]> pair = pathStack.Pop();
-                    string path2 = this.FolderSearchHelper(pathStack, pair.Key, pair.Value);
-                    if (!String.IsNullOrEmpty(path2))
+                    string exePath = this.FolderSearchHelper(pathStack, pair.Key, pair.Value);
+                    if (!String.IsNullOrEmpty(exePath))
                     {
-                        return path2;
+                        return exePath;
                     }
                 }
             }
@@ -245,25 +245,25 @@ namespace Application_Network_WebCamHelp
                     {
                         return null;
                     }
-                    string[] fileNameArr = Directory.GetDirectories(fullPath, searchNameArr[0]);
-                    if (fileNameArr.Length == 0)
+                    string[] folderNameArr = Directory.GetDirectories(fullPath, searchNameArr[0]);
+                    if (folderNameArr.Length == 0)
                     {
                         return null;
                     }
-                    for (int i = 0; i < fileNameArr.Length; i++)
+                    for (int i = 0; i < folderNameArr.Length; i++)
                     {
                         string[] arr = new string[searchNameArr.Length - 1];
                         Array.Copy(searchNameArr, 1, arr, 0, searchNameArr.Length - 1);
-                        searchStack.Push(new KeyValuePair<string, string[]>(fileNameArr[i] + "\\", arr));
+                        searchStack.Push(new KeyValuePair<string, string[]>(folderNameArr[i] + "\\", arr));
                     }
                     return null;
                 }
-                string[] fileNameArr2 = Directory.GetFiles(fullPath, searchNameArr[0]);
-                if (fileNameArr2.Length == 0)
+                string[] fileNameArr = Directory.GetFiles(fullPath, searchNameArr[0]);
+                if (fileNameArr.Length == 0)
                 {
                     return null;
                 }
-                return fileNameArr2[0];
+                return fileNameArr[0];
             }
             catch
             {
@@ -306,14 +306,14 @@ namespace Application_Network_WebCamHelp
                 }
                 // This resolves against the working directory first, then against the entry
                 // assembly's folder.
-                string f = Path.Combine(Directory.GetCurrentDirectory(), executionPath);
-                if (!File.Exists(f))
+                string appPath = Path.Combine(Directory.GetCurrentDirectory(), executionPath);
+                if (!File.Exists(appPath))
                 {
                     try
                     {
-                        f = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), executionPath);
+                        appPath = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), executionPath);
                         // Combine never returns empty here, so only the existence check decides.
-                        if (String.IsNullOrEmpty(f) || !File.Exists(f))
+                        if (String.IsNullOrEmpty(appPath) || !File.Exists(appPath))
                         {
                             return;
                         }
@@ -329,7 +329,7 @@ namespace Application_Network_WebCamHelp
                 {
                     // The browser window stays disabled for up to 5 seconds while the new process
                     // reaches idle.
-                    using (Process process = Process.Start(f))
+                    using (Process process = Process.Start(appPath))
                     {
                         process.WaitForInputIdle(5000);
                     }

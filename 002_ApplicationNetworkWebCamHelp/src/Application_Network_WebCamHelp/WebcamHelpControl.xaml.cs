@@ -39,7 +39,7 @@ namespace Application_Network_WebCamHelp {
         private HTMLDocumentEvents2_onmouseupEventHandler onMouseUpHandler;
         private HTMLDocumentEvents2_onmousedownEventHandler onMouseDownHandler;
         private HTMLDocumentEvents2_onmousemoveEventHandler onMouseMoveHandler;
-        private string rootCongigFolder = Environment.GetEnvironmentVariable("AllUsersProfile");
+        private string rootConfigFolder = Environment.GetEnvironmentVariable("AllUsersProfile");
         /// <summary>
         /// The file sits under the all-users profile, so every user shares one group setting.
         /// </summary>
@@ -74,11 +74,11 @@ namespace Application_Network_WebCamHelp {
             this.mainWindow.Closing += this.OnClosing;
             this.Loaded += this.OnLoaded;
             Graphics graphics = Graphics.FromHwnd(new WindowInteropHelper(Application.Current.MainWindow).Handle);
-            IntPtr desktop = graphics.GetHdc();
+            IntPtr hdc = graphics.GetHdc();
             // dpiScalar converts physical pixels to WPF units of 1/96 inch. A device value of 144
             // gives 1.5.
-            this.dpiScalar = WIN_API.GetDeviceCaps(desktop, 88) / 96f;
-            graphics.ReleaseHdc(desktop);
+            this.dpiScalar = WIN_API.GetDeviceCaps(hdc, 88) / 96f;
+            graphics.ReleaseHdc(hdc);
             graphics.Dispose();
 
             string html = "";
@@ -98,13 +98,13 @@ namespace Application_Network_WebCamHelp {
 
                         // The UTC timestamp goes down to the millisecond, 17 digits. It is
                         // compared only as a string against the copy kept in user settings.
-                        string firtstLaunchTime = DateTime.UtcNow.ToString("yyyyMMddHHmmssfff");
+                        string firstLaunchTime = DateTime.UtcNow.ToString("yyyyMMddHHmmssfff");
                         if (subKey == null) {
                             Properties.Settings.Default.FirstLaunch = true;
                             using (RegistryKey myKey = Registry.LocalMachine.CreateSubKey(SHOW_CHOICE_SCREEN, RegistryKeyPermissionCheck.ReadWriteSubTree)) {
                                 myKey?.SetValue("FirstLaunch", 0);
-                                myKey?.SetValue("FirstLaunchTime", firtstLaunchTime);
-                                Properties.Settings.Default.FirstLaunchTime = firtstLaunchTime;
+                                myKey?.SetValue("FirstLaunchTime", firstLaunchTime);
+                                Properties.Settings.Default.FirstLaunchTime = firstLaunchTime;
                             }
 
                         } else {
@@ -117,8 +117,8 @@ namespace Application_Network_WebCamHelp {
                                 Properties.Settings.Default.FirstLaunch = true;
                                 Properties.Settings.Default.RestoreLocationName = string.Empty;
                                 subKey.SetValue("FirstLaunch", 0);
-                                subKey?.SetValue("FirstLaunchTime", firtstLaunchTime);
-                                Properties.Settings.Default.FirstLaunchTime = firtstLaunchTime;
+                                subKey?.SetValue("FirstLaunchTime", firstLaunchTime);
+                                Properties.Settings.Default.FirstLaunchTime = firstLaunchTime;
                             } else if (!string.IsNullOrEmpty(valTime)
                                 && !string.IsNullOrEmpty(Properties.Settings.Default.FirstLaunchTime)
                                 && valTime == Properties.Settings.Default.FirstLaunchTime) {
@@ -126,8 +126,8 @@ namespace Application_Network_WebCamHelp {
                             } else {
                                 Properties.Settings.Default.FirstLaunch = true;
                                 Properties.Settings.Default.RestoreLocationName = string.Empty;
-                                subKey?.SetValue("FirstLaunchTime", firtstLaunchTime);
-                                Properties.Settings.Default.FirstLaunchTime = firtstLaunchTime;
+                                subKey?.SetValue("FirstLaunchTime", firstLaunchTime);
+                                Properties.Settings.Default.FirstLaunchTime = firstLaunchTime;
                             }
                         }
                     }
@@ -342,13 +342,13 @@ namespace Application_Network_WebCamHelp {
         }
 
         private void mouseUp_event(IHTMLEventObj e) {
-            ((HTMLDocumentEvents2_Event)this.activeDocument).onmouseup -= this.onMouseUpHandler;
+            this.activeDocument.onmouseup -= this.onMouseUpHandler;
             this.canMove = false;
-            ((HTMLDocumentEvents2_Event)this.activeDocument).onmouseup += this.onMouseUpHandler;
+            this.activeDocument.onmouseup += this.onMouseUpHandler;
         }
 
         private void mouseDown_event(IHTMLEventObj e) {
-            ((HTMLDocumentEvents2_Event)this.activeDocument).onmousedown -= this.onMouseDownHandler;
+            this.activeDocument.onmousedown -= this.onMouseDownHandler;
 
             // The window origin is in WPF units and the cursor origin in physical pixels. Top and
             // Left are truncated to int.
@@ -356,7 +356,7 @@ namespace Application_Network_WebCamHelp {
             WIN_API.GetCursorPos(ref this.cursorOrigin);
             this.canMove = true;
 
-            ((HTMLDocumentEvents2_Event)this.activeDocument).onmousedown += this.onMouseDownHandler;
+            this.activeDocument.onmousedown += this.onMouseDownHandler;
         }
 
         private void mouseMove_event(IHTMLEventObj e) {
@@ -364,22 +364,22 @@ namespace Application_Network_WebCamHelp {
                 return;
             }
 
-            ((HTMLDocumentEvents2_Event)this.activeDocument).onmousemove -= this.onMouseMoveHandler;
+            this.activeDocument.onmousemove -= this.onMouseMoveHandler;
 
             WIN_API.POINT curMouseLoc = new WIN_API.POINT();
             WIN_API.GetCursorPos(ref curMouseLoc);
             // Example at scale 1.5: the cursor moves from 300 to 450 px, so the delta is -100 and
             // Left grows by 100.
-            float currentWidth = curMouseLoc.X / this.dpiScalar;
-            float currentHeight = curMouseLoc.Y / this.dpiScalar;
+            float currentX = curMouseLoc.X / this.dpiScalar;
+            float currentY = curMouseLoc.Y / this.dpiScalar;
 
-            float deltaHeight = (this.cursorOrigin.Y / this.dpiScalar) - currentHeight;
-            float deltaWidth = (this.cursorOrigin.X / this.dpiScalar) - currentWidth;
+            float deltaY = (this.cursorOrigin.Y / this.dpiScalar) - currentY;
+            float deltaX = (this.cursorOrigin.X / this.dpiScalar) - currentX;
 
-            this.mainWindow.Top = this.windowOrigin.Y - deltaHeight;
-            this.mainWindow.Left = this.windowOrigin.X - deltaWidth;
+            this.mainWindow.Top = this.windowOrigin.Y - deltaY;
+            this.mainWindow.Left = this.windowOrigin.X - deltaX;
 
-            ((HTMLDocumentEvents2_Event)this.activeDocument).onmousemove += this.onMouseMoveHandler;
+            this.activeDocument.onmousemove += this.onMouseMoveHandler;
         }
 
         private void SetNDIGroupNameEventHandler(HTMLDocument document, IHTMLElement eventObj) {
@@ -461,7 +461,7 @@ namespace Application_Network_WebCamHelp {
         /// <param name="minuend"></param>
         /// <param name="subtrahend"></param>
         /// <returns></returns>
-        private List<string> SubstactList(List<string> minuend, List<string> subtrahend) {
+        private List<string> SubtractList(List<string> minuend, List<string> subtrahend) {
             // Matching is exact and case-sensitive, and duplicates left in the minuend are kept in
             // their order.
             var output = minuend.Where(
@@ -526,10 +526,10 @@ namespace Application_Network_WebCamHelp {
 
             List<string> newGroup = parseReceiveSendGroupNames(groupName);
             List<string> tempSend = parseReceiveSendGroupNames(ReadGroupNamesFromJSONConfig(true));
-            List<string> newSend = SubstactList(tempSend, newGroup);
+            List<string> newSend = SubtractList(tempSend, newGroup);
 
             List<string> tempRecv = parseReceiveSendGroupNames(ReadGroupNamesFromJSONConfig(false));
-            HashSet<string> recv = new HashSet<string>(SubstactList(tempRecv, newSend)); // Remove the send group names from the receive list
+            HashSet<string> recv = new HashSet<string>(SubtractList(tempRecv, newSend)); // Remove the send group names from the receive list
             recv.UnionWith(newGroup); // Fusing both lists
 
             recvGroupName = string.Join(", ", recv); // Recreating string from List
@@ -785,19 +785,19 @@ namespace Application_Network_WebCamHelp {
         }
 
         private void createConfigFileIfNeeded() {
-            bool folderExists = Directory.Exists(this.rootCongigFolder);
+            bool folderExists = Directory.Exists(this.rootConfigFolder);
             if (!folderExists) {
-                Directory.CreateDirectory(this.rootCongigFolder);
+                Directory.CreateDirectory(this.rootConfigFolder);
             }
 
             // If the root was just created, the NDI folder is created without checking. Either
             // way, an existing config file is never overwritten.
             if (folderExists) {
-                folderExists = Directory.Exists(this.rootCongigFolder + @"\NDI");
+                folderExists = Directory.Exists(this.rootConfigFolder + @"\NDI");
             }
 
             if (!folderExists) {
-                Directory.CreateDirectory(this.rootCongigFolder + @"\NDI");
+                Directory.CreateDirectory(this.rootConfigFolder + @"\NDI");
             }
 
             bool fileExists = File.Exists(this.configFilePath);
@@ -850,15 +850,15 @@ namespace Application_Network_WebCamHelp {
 
             ((IHTMLDocument2) this.activeDocument).body.style.overflow = "hidden";
 
-            foreach(var apps in NdiApp.GetApps()) {
+            foreach(var appField in NdiApp.GetApps()) {
                 // The value read with a null target is cast to NdiApp. Every div whose
                 // data-start-app-id equals a binding's Value is passed to that instance's
                 // SetEvent.
-                var uiContext = apps.GetValue(null);
-                foreach(DynamicBindingAttribute binding in NdiApp.GetBindings(apps)) {
+                var app = appField.GetValue(null);
+                foreach(DynamicBindingAttribute binding in NdiApp.GetBindings(appField)) {
                     appElements.ForEach(x => {
                         if (((string) x.getAttribute("data-start-app-id")).Equals(binding.Value)) {
-                            ((NdiApp) uiContext).SetEvent((HTMLDocument) this.activeDocument, x);
+                            ((NdiApp) app).SetEvent((HTMLDocument) this.activeDocument, x);
                         }
                     });
                 }
