@@ -66,7 +66,7 @@ namespace PrisaDex.WebRTCShare
                     // Sets WPF's non-public owner-handle field to the main window of the first
                     // running Application.RemoteConnectionManager process; on failure the window
                     // simply stays unowned.
-                    typeof(Window).InvokeMember("_ownerHandle", System.Reflection.BindingFlags.SetField | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, null, this, new object[] { (IntPtr)processes[0].MainWindowHandle });
+                    typeof(Window).InvokeMember("_ownerHandle", System.Reflection.BindingFlags.SetField | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, null, this, new object[] { processes[0].MainWindowHandle });
                 }
                 catch
                 {
