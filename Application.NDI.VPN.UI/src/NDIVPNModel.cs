@@ -614,23 +614,23 @@ namespace Application.NDI.VPN.UI
         public void LaunchWMIC(WMIType WmiType, ref Process process, ref bool Started)
         {
             Parameters.Length = 0;
-            DataReceivedEventHandler? odr = null;
-            DataReceivedEventHandler? edr = null;
+            DataReceivedEventHandler? outputReceived = null;
+            DataReceivedEventHandler? errorReceived = null;
             EventHandler? exited = null;
             var app = string.Empty;
             if (WmiType == WMIType.GpuAdapters)
             {
                 Parameters.Append(_getGPUAdapters);
-                odr = OnWMICGpuOutputDataReceived;
-                edr = OnWMICGpuErrorDataReceived;
+                outputReceived = OnWMICGpuOutputDataReceived;
+                errorReceived = OnWMICGpuErrorDataReceived;
                 exited = _wmicGpuProcess_Exited;
                 app = "wmic.exe";
             }
             else
             {
                 Parameters.Append(_getListOfAllInstalledApps);
-                odr = OnWMICAppsOutputDataReceived;
-                edr = OnWMICAppsErrorDataReceived;
+                outputReceived = OnWMICAppsOutputDataReceived;
+                errorReceived = OnWMICAppsErrorDataReceived;
                 exited = _wmicAppsProcess_Exited;
                 app = "powershell.exe";
             }
@@ -642,8 +642,8 @@ namespace Application.NDI.VPN.UI
                 {
                     Started = true;
                     OnWMICProcessStartedEventChanged(WmiType);
-                    process.OutputDataReceived += odr;
-                    process.ErrorDataReceived += edr;
+                    process.OutputDataReceived += outputReceived;
+                    process.ErrorDataReceived += errorReceived;
                     process.Exited += exited;
                 }
                 else
@@ -908,9 +908,9 @@ namespace Application.NDI.VPN.UI
                         var token = cancelProcessToken.Last().Token;
                         Task.Run(() => { TryToKillProcess(process, KillMsg, PillowKill, token); });
                     }
-                    catch (Exception eKP)
+                    catch (Exception e)
                     {
-                        Trace.WriteLineIf(DebugLog, eKP.Message);
+                        Trace.WriteLineIf(DebugLog, e.Message);
                     }
                 }
             }
@@ -946,9 +946,9 @@ namespace Application.NDI.VPN.UI
                     process.Kill();
                 }
             }
-            catch (Exception eP)
+            catch (Exception e)
             {
-                Trace.WriteLineIf(DebugLog, eP.Message);
+                Trace.WriteLineIf(DebugLog, e.Message);
             }
         }
 
