@@ -154,10 +154,10 @@ namespace Application_Network_WebCamHelp
                                 }
                                 // This pulls a possibly quoted exe path out of an uninstall
                                 // command line that has arguments.
-                                Regex rg = new Regex(@"\""*.+\\.+\.exe\""*");
-                                Match mth = rg.Match(pathValue);
-                                if (!mth.Success) continue;
-                                pathValue = mth.Value.Replace("\"", "");
+                                Regex regex = new Regex(@"\""*.+\\.+\.exe\""*");
+                                Match match = regex.Match(pathValue);
+                                if (!match.Success) continue;
+                                pathValue = match.Value.Replace("\"", "");
                                 // A non-matching entry ends the whole search rather than trying
                                 // later entries.
                                 if (!pathValue.EndsWith(".exe")) break;
