@@ -11,7 +11,7 @@ namespace Application.NDI.VPN.UI
         /// One token source for each program that ProcessLauncher started. Cancelling it ends that
         /// program.
         /// </summary>
-        public static List<CancellationTokenSource> CancellationToken1 { get; } = new List<CancellationTokenSource>();
+        public static List<CancellationTokenSource> CancellationTokenSources { get; } = new List<CancellationTokenSource>();
 
         /// <summary>
         /// Starts the program with its standard streams redirected and no window, and begins the
@@ -57,9 +57,9 @@ namespace Application.NDI.VPN.UI
                     Trace.WriteLine(e.Message, program);
                 }
             });
-            lock (CancellationToken1)
+            lock (CancellationTokenSources)
             {
-                CancellationToken1.Add(cancel);
+                CancellationTokenSources.Add(cancel);
             }
             return process;
         }

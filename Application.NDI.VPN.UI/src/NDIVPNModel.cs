@@ -831,7 +831,7 @@ namespace Application.NDI.VPN.UI
             KillProcess(_aggregatorProcess, string.Empty, false);
             KillProcess(_publisherProcess, string.Empty, false);
             KillProcess(_proxyHXProcess, string.Empty, false);
-            Launcher.CancellationToken1.ForEach(ct => ct.Cancel());
+            Launcher.CancellationTokenSources.ForEach(ct => ct.Cancel());
         }
 
         public void StopProxyHX()

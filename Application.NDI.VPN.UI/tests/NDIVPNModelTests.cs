@@ -231,13 +231,13 @@ namespace Application.NDI.VPN.UI.Tests
         [Fact]
         public void WebHelp_StartsTheLauncherFromTheGivenFolderOnly()
         {
-            var started = Launcher.CancellationToken1.Count;
+            var started = Launcher.CancellationTokenSources.Count;
             _model.LauncWebHelp(string.Empty);
             _model.LauncWebHelp(Directory.CreateTempSubdirectory().FullName);
-            Assert.Equal(started, Launcher.CancellationToken1.Count);
+            Assert.Equal(started, Launcher.CancellationTokenSources.Count);
 
             _model.LauncWebHelp(Stubs);
-            Assert.Equal(started + 1, Launcher.CancellationToken1.Count);
+            Assert.Equal(started + 1, Launcher.CancellationTokenSources.Count);
         }
 
         [Fact]
