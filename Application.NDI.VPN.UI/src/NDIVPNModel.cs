@@ -58,7 +58,7 @@ namespace Application.NDI.VPN.UI
         private const string _ndiPublicServer3 = @"stun2.ndi.tv";
         private const int _ndiPublicPort = 7000;
         private Components.UI.Controls.Utilities.ChildProcessManager _job;
-        private List<CancellationTokenSource>? cancelProcessToken;
+        private List<CancellationTokenSource>? cancelProcessTokenSources;
         private Framework.UI.DeferredAction _deferNdiPublic;
         private bool _ndi4AudioCompatability;
         public event EventHandler<NDIDataEventArgs>? NDIDataEventChanged;
@@ -897,15 +897,15 @@ namespace Application.NDI.VPN.UI
                 {
                     try
                     {
-                        if (cancelProcessToken == null)
+                        if (cancelProcessTokenSources == null)
                         {
-                            cancelProcessToken = new List<CancellationTokenSource>();
+                            cancelProcessTokenSources = new List<CancellationTokenSource>();
 
                         }
                         // Each kill gets its own token source. The last one added is read inside
                         // the lock, before another kill can append another.
-                        cancelProcessToken.Add(new CancellationTokenSource());
-                        var token = cancelProcessToken.Last().Token;
+                        cancelProcessTokenSources.Add(new CancellationTokenSource());
+                        var token = cancelProcessTokenSources.Last().Token;
                         Task.Run(() => { TryToKillProcess(process, KillMsg, PillowKill, token); });
                     }
                     catch (Exception e)
@@ -1201,10 +1201,10 @@ namespace Application.NDI.VPN.UI
         /// </summary>
         public void FreeAllUnmanagedData()
         {
-            if (cancelProcessToken != null && cancelProcessToken.Count != 0)
+            if (cancelProcessTokenSources != null && cancelProcessTokenSources.Count != 0)
             {
-                cancelProcessToken.ForEach(ct => ct.Cancel());
-                cancelProcessToken.ForEach(ct => ct.Dispose());
+                cancelProcessTokenSources.ForEach(ct => ct.Cancel());
+                cancelProcessTokenSources.ForEach(ct => ct.Dispose());
             }
             _job.Dispose();
         }
