@@ -860,14 +860,7 @@ namespace Application.NDI.VPN.UI
         /// </summary>
         private static void ReleaseProcess(ref Process? process)
         {
-            try
-            {
-                process?.WaitForExit();
-            }
-            catch (InvalidOperationException)
-            {
-                // A stop that found the process already ended has disposed it.
-            }
+            process?.WaitForExit();
             process?.Dispose();
             process = null;
         }
@@ -1163,7 +1156,7 @@ namespace Application.NDI.VPN.UI
             _publisherStarted = false;
             if (!IsClosing)
             {
-                ReleaseProcess(ref _publisherProcess);
+                _publisherProcess = null;
                 OnPublisherProcessStartedEventChanged();
                 if (_proxyStarted)
                 {
@@ -1182,7 +1175,7 @@ namespace Application.NDI.VPN.UI
             _aggregatorStarted = false;
             if (!IsClosing)
             {
-                ReleaseProcess(ref _aggregatorProcess);
+                _aggregatorProcess = null;
                 OnAggregatorProcessStartedEventChanged();
                 if (_proxyStarted)
                 {
